@@ -17,12 +17,31 @@ using FlexCelImgExport = FlexCel.Render.FlexCelImgExport;
 
 namespace FlexCel.Winforms
 {
+    /// <summary>
+    /// A page's place in the cache: its export state, with an optional bitmap and its links in the
+    /// recently used list.
+    /// </summary>
     internal class CachedPage : IDisposable
     {
         #region Variables
+        /// <summary>
+        /// Object in cache before this one.
+        /// </summary>
         internal CachedPage Prev;
+
+        /// <summary>
+        /// Object in cache after this ones.
+        /// </summary>
         internal CachedPage Next;
+
+        /// <summary>
+        /// Bitmap with the rendered object.
+        /// </summary>
         internal Bitmap Bmp;
+
+        /// <summary>
+        /// Info used to generate the bitmap.
+        /// </summary>
         internal TImgExportInfo ExportInfo;
         #endregion
 
@@ -40,6 +59,7 @@ namespace FlexCel.Winforms
 
 		public void Dispose()
 		{
+			// Bmp is null for pages that were only exported to move through the page sequence.
 			if (Bmp != null) Bmp.Dispose();
 			GC.SuppressFinalize(this);
 		}
