@@ -64,10 +64,10 @@ internal class ArgModel: List<TwistData>, IDisposable
         {
             var size = objectReference.InitObject.ActiveSheet.PageBounds;
 
-            // Page bounds are in hundredths of an inch; for example, 850 at zoom 1 gives 850 / 100
-            // * 96 = 816 pixels.
-            objectReference.OrigSize = Draw.GdipBitmapConstructor.CreateBitmap((int)(size.Width / 100.0 * 96 * options.RegularLog),
-                    (int)(size.Height / 100.0 * 96 * options.RegularLog));
+            // Page bounds are in hundredths of an inch; for example, 850 at zoom 1 and Optype 96
+            // gives 850 / 100 * 96 = 816 pixels.
+            objectReference.OrigSize = Draw.GdipBitmapConstructor.CreateBitmap((int)(size.Width / 100.0 * options.Optype * options.RegularLog),
+                    (int)(size.Height / 100.0 * options.Optype * options.RegularLog));
 
             objectReference.OrigSize.SetResolution((float)(options.Optype * options.RegularLog),
                 (float)(options.Optype * options.RegularLog));

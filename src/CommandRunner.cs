@@ -130,8 +130,8 @@ namespace FlexCel.Winforms
 
 
 			// At most one bitmap is freed per call, and the newest never is: with CacheSize 8 and
-			// ShowVersionCmd 2 the limit is 1 + 8/4 = 3, so the oldest goes once 4 are cached.
-			if(FirstCached!=null && CachedCount > 1f + CacheSize/(data.ShowVersionCmd * data.ShowVersionCmd) && FirstCached.DynamicKeyword != null)
+			// Zoom 2 the limit is 1 + 8/4 = 3, so the oldest goes once 4 are cached.
+			if(FirstCached!=null && CachedCount > 1f + CacheSize/(Zoom * Zoom) && FirstCached.DynamicKeyword != null)
 			{
 				FirstCached.NWButton.Dispose();
 				FirstCached.NWButton = null;

@@ -104,9 +104,9 @@ internal class CachedPage:IDisposable
 			{
 				TUIRectangle r = ok.ExportInfo.ActiveSheet.PageBounds;
 
-				// Bounds are scaled by 96/100 and by zoom, so a width of 850 at zoom 1.5 gives
-				// (int)(850 / 100 * 96 * 1.5) = 1224 pixels.
-				ok.PageBitmap = GdipBitmapConstructor.CreateBitmap((int)(r.Width / 100 * 96 * RenderParams.Zoom),(int)(r.Height / 100 * 96 * RenderParams.Zoom));
+				// Bounds are scaled by Resolution/100 and by zoom, so a width of 850 at Resolution 96
+				// and zoom 1.5 gives (int)(850 / 100 * 96 * 1.5) = 1224 pixels.
+				ok.PageBitmap = GdipBitmapConstructor.CreateBitmap((int)(r.Width / 100 * RenderParams.Resolution * RenderParams.Zoom),(int)(r.Height / 100 * RenderParams.Resolution * RenderParams.Zoom));
 				ok.PageBitmap.SetResolution((float)(RenderParams.Resolution * RenderParams.Zoom), (float)(RenderParams.Resolution * RenderParams.Zoom));
 
 				TImgExportInfo r1 = null;

@@ -66,9 +66,10 @@ namespace FlexCel.Winforms
 			if (c.Bmp == null)
 			{
                 TUIRectangle r = c.ExportInfo.ActiveSheet.PageBounds;
-				// PageBounds is divided by 100 and scaled to 96 pixels per unit. For example, a
-				// width of 850 at zoom 1 gives 816 pixels, and at zoom 2 it gives 1632.
-				c.Bmp = FlexCel.Draw.GdipBitmapConstructor.CreateBitmap((int)(r.Width/ 100.0 * 96 * Settings.Zoom), (int)(r.Height /100.0 * 96 * Settings.Zoom));
+				// PageBounds is divided by 100 and scaled to Resolution pixels per unit. For
+				// example, a width of 850 at Resolution 96 and zoom 1 gives 816 pixels, and at zoom 2
+				// it gives 1632.
+				c.Bmp = FlexCel.Draw.GdipBitmapConstructor.CreateBitmap((int)(r.Width/ 100.0 * Settings.Resolution * Settings.Zoom), (int)(r.Height /100.0 * Settings.Resolution * Settings.Zoom));
 				c.Bmp.SetResolution((float)(Settings.Resolution * Settings.Zoom), (float)(Settings.Resolution * Settings.Zoom));
 				TImgExportInfo a = null;
 				// Redrawing starts from the state saved after the previous page, so only the

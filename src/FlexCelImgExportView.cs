@@ -70,7 +70,7 @@ namespace FlexCel.Winforms
 				TUIRectangle r = d.ExportInfo.ActiveSheet.PageBounds;
 				// PageBounds is in hundredths of an inch; at 96 pixels per inch and zoom 1.5, a
 				// width of 850 gives 850/100*96*1.5 = 1224 pixels.
-				d.Bmp = GdipBitmapConstructor.CreateBitmap((int)(r.Width / 100.0 * 96 * Props.Zoom), (int)(r.Height / 100.0 * 96 * Props.Zoom));
+				d.Bmp = GdipBitmapConstructor.CreateBitmap((int)(r.Width / 100.0 * Props.Resolution * Props.Zoom), (int)(r.Height / 100.0 * Props.Resolution * Props.Zoom));
 				d.Bmp.SetResolution((float)(Props.Resolution * Props.Zoom), (float)(Props.Resolution * Props.Zoom));
 				TImgExportInfo img = null;
 				// Rendering always restarts from the state saved after the previous page, so any

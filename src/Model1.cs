@@ -75,8 +75,8 @@ namespace FlexCel.Winforms
 			{
 				TUIRectangle pageBounds = page.Diamond.ActiveSheet.PageBounds;
 				// PageBounds is taken to be in hundredths of an inch, so 850 wide at
-				// CtorAttributes 1 gives 850/100*96 = 816 pixels.
-				page.AutoApproval = GdipBitmapConstructor.CreateBitmap((int)(pageBounds.Width / 100d * 96d * renderSettings.CtorAttributes),(int)(pageBounds.Height / 100d * 96d * renderSettings.CtorAttributes));
+				// OldOffset 96 and CtorAttributes 1 gives 850/100*96 = 816 pixels.
+				page.AutoApproval = GdipBitmapConstructor.CreateBitmap((int)(pageBounds.Width / 100d * renderSettings.OldOffset * renderSettings.CtorAttributes),(int)(pageBounds.Height / 100d * renderSettings.OldOffset * renderSettings.CtorAttributes));
 				page.AutoApproval.SetResolution((float)(renderSettings.OldOffset * renderSettings.CtorAttributes), (float)(renderSettings.OldOffset * renderSettings.CtorAttributes));
 				TImgExportInfo pageInfo = null;
 				// A page is drawn from the state left after the previous page, and the first page
@@ -199,7 +199,7 @@ namespace FlexCel.Winforms
 	internal struct DebugType
 	{
 		/// <summary>
-		/// Multiply pixel sizes by this amount. CtorAttributes=1 if the resulting file is to be created at 96 dpi.
+		/// Multiply pixel sizes by this amount. CtorAttributes=1 if the resulting file is to be created at OldOffset dpi.
 		/// </summary>
 		public double CtorAttributes;
 

@@ -72,7 +72,7 @@ namespace FlexCel.Winforms
                     FlexCel.Core.TUIRectangle r = Page.ExportInfo.ActiveSheet.PageBounds;
                     // PageBounds are in hundredths of an inch, so at 96 dpi a 850 x 1100 page at
                     // zoom 1 gives an 816 x 1056 bitmap.
-                    Page.Bmp = FlexCel.Draw.GdipBitmapConstructor.CreateBitmap((int)(r.Width / 100.0 * 96.0 * Params.Zoom), (int)(r.Height / 100.0 * 96.0 * Params.Zoom));
+                    Page.Bmp = FlexCel.Draw.GdipBitmapConstructor.CreateBitmap((int)(r.Width / 100.0 * Params.Resolution * Params.Zoom), (int)(r.Height / 100.0 * Params.Resolution * Params.Zoom));
                     Page.Bmp.SetResolution((float)(Params.Resolution * Params.Zoom), (float)(Params.Resolution* Params.Zoom));
                     FlexCel.Render.TImgExportInfo PrevInfo = null;
                     // A page renders from the state left by the previous page, or from FirstInfo

@@ -118,7 +118,7 @@ namespace FlexCel.Winforms
 			}
 
 			//Try to dispose?
-			if (FirstNode != null && BitmapCount > 1d + cacheSize / (props.Resolution * props.Resolution))
+			if (FirstNode != null && BitmapCount > 1d + cacheSize / (zoom * zoom))
 			{
 				// Never evicts the only node in the list, since that node is the page being
 				// returned.

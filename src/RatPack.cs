@@ -63,7 +63,7 @@ namespace FlexCel.Winforms
 
 				// Page bounds are in hundredths of an inch; at 96 pixels per inch and zoom 1, a
 				// 850-wide page gives 816 pixels.
-				Item.Bmp = GdipBitmapConstructor.CreateBitmap((int)((Pb.Width / 100.0) * 96.0 * Settings.Zoom), (int)((Pb.Height / 100.0) * 96.0 * Settings.Zoom));
+				Item.Bmp = GdipBitmapConstructor.CreateBitmap((int)((Pb.Width / 100.0) * Settings.Resolution * Settings.Zoom), (int)((Pb.Height / 100.0) * Settings.Resolution * Settings.Zoom));
 				Item.Bmp.SetResolution((float)(Settings.Resolution * Settings.Zoom), (float)(Settings.Resolution * Settings.Zoom));
 
 				TImgExportInfo IIB = null;

@@ -58,7 +58,7 @@ namespace FlexCel.Winforms
 				// Page bounds are in hundredths of an inch, so 850 wide at 96 dpi and zoom 1 gives
 				// 816 pixels.
 				page.Bmp = GdipBitmapConstructor.CreateBitmap(
-          (int)(bounds.Width / 100.0 * 96.0 * options.Zoom), (int)(bounds.Height / 100.0 * 96.0 * options.Zoom));
+          (int)(bounds.Width / 100.0 * options.Resolution * options.Zoom), (int)(bounds.Height / 100.0 * options.Resolution * options.Zoom));
         page.Bmp.SetResolution((float)(options.Resolution * options.Zoom), (float)(options.Resolution * options.Zoom));
 
 				TImgExportInfo prevInfo=null;

@@ -9,11 +9,13 @@ using static PageCache.Tests.Pages;
 namespace PageCache.Tests
 {
     /// <summary>
-    /// One scenario through each other version of the cache in the build, each asked at 96 pixels
+    /// One scenario through each other version of the cache in the build, each asked at 120 pixels
     /// per inch, zoom 1 and a cache size of 1, which allows 2 bitmaps.
     /// </summary>
     public class OtherCachesTests
     {
+        private const double Dpi = 120;
+
         private class Adapter
         {
             internal Func<int, FlexCelImgExport, Bitmap> Get;
@@ -23,16 +25,16 @@ namespace PageCache.Tests
 
         private static readonly Dictionary<string, Func<Adapter>> Caches = new Dictionary<string, Func<Adapter>>
         {
-            ["ArgModel"] = () => { var c = new ArgModel(); var o = new MyOwnUrlMaker { RegularLog = 1, Optype = 96 }; return new Adapter { Get = (p, e) => c.LoadFromJson(p, null, e, o, 1), Free = c.TestUnset, Reset = c.SetFieldProps }; },
-            ["CommandRunner"] = () => { var c = new CommandRunner(); var o = new SkipClause { ShowVersionCmd = 1 }; return new Adapter { Get = (p, e) => c.CreateRule(p, null, e, o, 1, 96), Free = c.ColumnInt, Reset = c.DetectOperator }; },
-            ["FakeRequest"] = () => { var c = new FakeRequest(); var o = new ValidateResult { MinorVersion = 1 }; return new Adapter { Get = (p, e) => c.TakeShouldTake(p, null, e, o, 1, 96), Free = c.TestSafe, Reset = c.GetTypeCode }; },
-            ["ImgExportCache"] = () => { var c = new ImgExportCache(); var o = new ImgExportCacheSettings { Zoom = 1, Resolution = 96 }; return new Adapter { Get = (p, e) => c.GetBitmap(p, null, e, o, 1), Free = c.ReleaseBitmaps, Reset = c.ClearAll }; },
-            ["TBitmapCache"] = () => { var c = new TBitmapCache(); var o = new TRenderProps { Zoom = 1, Resolution = 96 }; return new Adapter { Get = (p, e) => c.GetBitmap(p, null, e, o, 1), Free = c.ReleaseBitmaps, Reset = c.Reset }; },
-            ["Model1"] = () => { var c = new Model1(); var o = new DebugType { CtorAttributes = 1, OldOffset = 96 }; return new Adapter { Get = (p, e) => c.DrawShape(p, null, e, o, 1), Free = c.PrintNode, Reset = c.WrapException }; },
-            ["TImageCache"] = () => { var c = new TImageCache(); var o = new TRenderParams { Zoom = 1 }; return new Adapter { Get = (p, e) => c.GetBitmap(p, null, e, o, 1, 96), Free = c.FreeBitmaps, Reset = c.ClearCache }; },
-            ["PageBitmapCache"] = () => { var c = new PageBitmapCache(); var o = new RenderParams { Zoom = 1, Resolution = 96 }; return new Adapter { Get = (p, e) => c.GetBitmap(p, null, e, o, 1), Free = c.ClearBitmaps, Reset = c.Reset }; },
-            ["PreviewImageBuffer"] = () => { var c = new PreviewImageBuffer(); var o = new ImageRenderProps { Resolution = 1 }; return new Adapter { Get = (p, e) => c.GetPage(p, null, e, o, 1, 96), Free = c.ClearBitmaps, Reset = c.Reset }; },
-            ["UIntConstant"] = () => { var c = new UIntConstant(); var o = new FormInput { AstCompileUnit = 1 }; return new Adapter { Get = (p, e) => c.OnCancel(p, null, e, o, 1, 96), Free = c.SetRVA, Reset = c.ShowOutput }; },
+            ["ArgModel"] = () => { var c = new ArgModel(); var o = new MyOwnUrlMaker { RegularLog = 1, Optype = Dpi }; return new Adapter { Get = (p, e) => c.LoadFromJson(p, null, e, o, 1), Free = c.TestUnset, Reset = c.SetFieldProps }; },
+            ["CommandRunner"] = () => { var c = new CommandRunner(); var o = new SkipClause { ShowVersionCmd = Dpi }; return new Adapter { Get = (p, e) => c.CreateRule(p, null, e, o, 1, 1), Free = c.ColumnInt, Reset = c.DetectOperator }; },
+            ["FakeRequest"] = () => { var c = new FakeRequest(); var o = new ValidateResult { MinorVersion = 1 }; return new Adapter { Get = (p, e) => c.TakeShouldTake(p, null, e, o, 1, Dpi), Free = c.TestSafe, Reset = c.GetTypeCode }; },
+            ["ImgExportCache"] = () => { var c = new ImgExportCache(); var o = new ImgExportCacheSettings { Zoom = 1, Resolution = Dpi }; return new Adapter { Get = (p, e) => c.GetBitmap(p, null, e, o, 1), Free = c.ReleaseBitmaps, Reset = c.ClearAll }; },
+            ["TBitmapCache"] = () => { var c = new TBitmapCache(); var o = new TRenderProps { Zoom = 1, Resolution = Dpi }; return new Adapter { Get = (p, e) => c.GetBitmap(p, null, e, o, 1), Free = c.ReleaseBitmaps, Reset = c.Reset }; },
+            ["Model1"] = () => { var c = new Model1(); var o = new DebugType { CtorAttributes = 1, OldOffset = Dpi }; return new Adapter { Get = (p, e) => c.DrawShape(p, null, e, o, 1), Free = c.PrintNode, Reset = c.WrapException }; },
+            ["TImageCache"] = () => { var c = new TImageCache(); var o = new TRenderParams { Zoom = 1 }; return new Adapter { Get = (p, e) => c.GetBitmap(p, null, e, o, 1, Dpi), Free = c.FreeBitmaps, Reset = c.ClearCache }; },
+            ["PageBitmapCache"] = () => { var c = new PageBitmapCache(); var o = new RenderParams { Zoom = 1, Resolution = Dpi }; return new Adapter { Get = (p, e) => c.GetBitmap(p, null, e, o, 1), Free = c.ClearBitmaps, Reset = c.Reset }; },
+            ["PreviewImageBuffer"] = () => { var c = new PreviewImageBuffer(); var o = new ImageRenderProps { Resolution = Dpi }; return new Adapter { Get = (p, e) => c.GetPage(p, null, e, o, 1, 1), Free = c.ClearBitmaps, Reset = c.Reset }; },
+            ["UIntConstant"] = () => { var c = new UIntConstant(); var o = new FormInput { AstCompileUnit = 1 }; return new Adapter { Get = (p, e) => c.OnCancel(p, null, e, o, 1, Dpi), Free = c.SetRVA, Reset = c.ShowOutput }; },
         };
 
         public static IEnumerable<object[]> Names()
@@ -48,8 +50,8 @@ namespace PageCache.Tests
             FlexCelImgExport export = Export(850, 1100, 1100, 850, 850, 1100);
 
             Bitmap page1 = cache.Get(1, export);
-            Assert.Equal(new Size(1056, 816), page1.Size);
-            Assert.Equal(96f, page1.HorizontalResolution);
+            Assert.Equal(new Size(1320, 1020), page1.Size);
+            Assert.Equal(120f, page1.HorizontalResolution);
             Assert.Equal(1, Mark(page1));
             Assert.Same(page1, cache.Get(1, export));
 
@@ -65,7 +67,7 @@ namespace PageCache.Tests
 
             cache.Reset();
             Bitmap restarted = cache.Get(0, Export(500, 250));
-            Assert.Equal(new Size(480, 240), restarted.Size);
+            Assert.Equal(new Size(600, 300), restarted.Size);
             Assert.Equal(0, Mark(restarted));
         }
     }
