@@ -19,7 +19,7 @@ internal class ArgModel: List<TwistData>, IDisposable
         
     }
 
-    public void SetFieldProps()
+    public void Reset()
     {
         // Bitmaps are released at once rather than left to the finalizer.
         Dispose(); //i want to force delete them now.
@@ -37,16 +37,16 @@ internal class ArgModel: List<TwistData>, IDisposable
         using (TUIGraphics g = TUIGraphics.FromImage(bitmap))
         {
             g.Clear(Colors.White);
-            g.SetMode((TUIInterpolationMode)options.InnerCache, (TUISmoothingMode)options.NamespaceStack);
+            g.SetMode((TUIInterpolationMode)options.InterpolationMode, (TUISmoothingMode)options.SmoothingMode);
             return imgExport.ExportNext(g, ref exportInfo);
         }
     }
 
-    internal Bitmap LoadFromJson(int pageNumber, TImgExportInfo reference, FlexCelImgExport imgExport, MyOwnUrlMaker options, int maxCachedPages)
+    internal Bitmap GetBitmap(int pageNumber, TImgExportInfo reference, FlexCelImgExport imgExport, MyOwnUrlMaker options, int maxCachedPages)
     {
         TImgExportInfo fileReference = null;
         if (this.Count > 0)
-            fileReference = TImgExportInfo.Clone(this[this.Count - 1].InitObject);
+            fileReference = TImgExportInfo.Clone(this[this.Count - 1].ExportInfo);
         else
             fileReference = TImgExportInfo.Clone(reference);
 
@@ -60,88 +60,88 @@ internal class ArgModel: List<TwistData>, IDisposable
 
         var objectReference = this[pageNumber];
 
-        if (objectReference.OrigSize == null)
+        if (objectReference.Bmp == null)
         {
-            var size = objectReference.InitObject.ActiveSheet.PageBounds;
+            var size = objectReference.ExportInfo.ActiveSheet.PageBounds;
 
-            // Page bounds are in hundredths of an inch; for example, 850 at zoom 1 and Optype 96
+            // Page bounds are in hundredths of an inch; for example, 850 at zoom 1 and Resolution 96
             // gives 850 / 100 * 96 = 816 pixels.
-            objectReference.OrigSize = Draw.GdipBitmapConstructor.CreateBitmap((int)(size.Width / 100.0 * options.Optype * options.RegularLog),
-                    (int)(size.Height / 100.0 * options.Optype * options.RegularLog));
+            objectReference.Bmp = Draw.GdipBitmapConstructor.CreateBitmap((int)(size.Width / 100.0 * options.Resolution * options.Zoom),
+                    (int)(size.Height / 100.0 * options.Resolution * options.Zoom));
 
-            objectReference.OrigSize.SetResolution((float)(options.Optype * options.RegularLog),
-                (float)(options.Optype * options.RegularLog));
+            objectReference.Bmp.SetResolution((float)(options.Resolution * options.Zoom),
+                (float)(options.Resolution * options.Zoom));
 
             // Redraw from the state after the previous page, because this page's stored state is
             // already past it.
             TImgExportInfo tempexportinfo = null;
             if (pageNumber > 0)
-                tempexportinfo = TImgExportInfo.Clone(this[pageNumber - 1].InitObject);
+                tempexportinfo = TImgExportInfo.Clone(this[pageNumber - 1].ExportInfo);
             else
                 tempexportinfo = TImgExportInfo.Clone(reference);
 
-            RenderPage(ref tempexportinfo, objectReference.OrigSize, imgExport, options);
+            RenderPage(ref tempexportinfo, objectReference.Bmp, imgExport, options);
             CachedCount++;
         }
 
         // If the page is already in the list, unlink it first so its neighbours join up; with no
         // older neighbour it was the head, so the head moves forward.
-        if (objectReference.TextBox != null)
+        if (objectReference.Next != null)
         {
-            objectReference.TextBox.Quality = objectReference.Quality;
-            if (objectReference.Quality != null)
-                objectReference.Quality.TextBox = objectReference.TextBox;
+            objectReference.Next.Prev = objectReference.Prev;
+            if (objectReference.Prev != null)
+                objectReference.Prev.Next = objectReference.Next;
             else
-                FirstCached = objectReference.TextBox;
+                FirstCached = objectReference.Next;
         }
 
         if (FirstCached == null) FirstCached = objectReference;
-        // Move the page to the tail of the recently used list; Quality links to the older
-        // neighbour and TextBox to the newer one.
+        // Move the page to the tail of the recently used list; Prev links to the older
+        // neighbour and Next to the newer one.
         if (!object.ReferenceEquals(LastCached, objectReference))
         {
-            objectReference.Quality = LastCached;
-            if (LastCached != null) LastCached.TextBox = objectReference;
+            objectReference.Prev = LastCached;
+            if (LastCached != null) LastCached.Next = objectReference;
             LastCached = objectReference;
-            objectReference.TextBox = null;
+            objectReference.Next = null;
         }
 
         // Release the oldest image only while the head has a newer neighbour, so the page just
         // returned is never the one freed. The limit shrinks with the square of the zoom, since
         // pixel count grows that way.
         if (FirstCached != null
-            && CachedCount > 1 + maxCachedPages / (options.RegularLog * options.RegularLog)
-            && FirstCached.TextBox != null)
+            && CachedCount > 1 + maxCachedPages / (options.Zoom * options.Zoom)
+            && FirstCached.Next != null)
         {
-            FirstCached.OrigSize.Dispose();
-            FirstCached.OrigSize = null;
+            FirstCached.Bmp.Dispose();
+            FirstCached.Bmp = null;
             CachedCount--;
 
-            TwistData tempd = FirstCached.TextBox;
-            tempd.Quality = null;
-            FirstCached.TextBox = null;
+            TwistData tempd = FirstCached.Next;
+            tempd.Prev = null;
+            FirstCached.Next = null;
             FirstCached = tempd;
         }
 
-        return objectReference.OrigSize;
+        return objectReference.Bmp;
     }
 
     /// <summary>
     /// Walks the list from oldest to newest, freeing every cached image while keeping the stored
     /// export states.
     /// </summary>
-    internal void TestUnset()
+    internal void FreeBitmaps()
     {
         TwistData t = FirstCached;
         while (t != null)
         {
-            t.OrigSize.Dispose();
-            t.OrigSize = null;
-            t.Quality = null;
+            t.Bmp.Dispose();
+            t.Bmp = null;
+            t.Prev = null;
 
             TwistData tempd = t;
-            t = tempd.TextBox;
-            tempd.TextBox = null;
+            t = tempd.Next;
+            tempd.Next = null;
         }
 
         CachedCount = 0;
@@ -163,33 +163,33 @@ internal class ArgModel: List<TwistData>, IDisposable
 
 internal class TwistData: IDisposable
 {
-    internal TwistData(TImgExportInfo referenceimage, Bitmap bitmap)
+    internal TwistData(TImgExportInfo exportInfo, Bitmap bitmap)
     {
-        this.OrigSize = bitmap;
-        this.InitObject = referenceimage;
-        this.Quality = null;
-        this.TextBox = null;
+        this.Bmp = bitmap;
+        this.ExportInfo = exportInfo;
+        this.Prev = null;
+        this.Next = null;
     }
 
-    internal Bitmap OrigSize;
-    internal TImgExportInfo InitObject;
-    internal TwistData Quality;
-    internal TwistData TextBox;
+    internal Bitmap Bmp;
+    internal TImgExportInfo ExportInfo;
+    internal TwistData Prev;
+    internal TwistData Next;
 
     public void Dispose()
     {
-        if (this.OrigSize != null)
-            this.OrigSize.Dispose();
+        if (this.Bmp != null)
+            this.Bmp.Dispose();
 
         System.GC.SuppressFinalize(this);
     }
 }
 internal struct MyOwnUrlMaker
 {
-    public double RegularLog;
-    public double Optype;
-    public System.Drawing.Drawing2D.InterpolationMode InnerCache;
-    public System.Drawing.Drawing2D.SmoothingMode NamespaceStack;
+    public double Zoom;
+    public double Resolution;
+    public System.Drawing.Drawing2D.InterpolationMode InterpolationMode;
+    public System.Drawing.Drawing2D.SmoothingMode SmoothingMode;
 }
 
 #pragma warning restore 1591

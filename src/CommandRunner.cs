@@ -8,9 +8,9 @@ namespace FlexCel.Winforms
 {		
 	internal struct SkipClause
 	{
-		public double ShowVersionCmd;
-		public InterpolationMode BaseUrl;
-		public SmoothingMode ReaderField;
+		public double Resolution;
+		public InterpolationMode InterpolationMode;
+		public SmoothingMode SmoothingMode;
 	}
 
 	internal class CommandRunner:List<MemberBase>, IDisposable
@@ -26,7 +26,7 @@ namespace FlexCel.Winforms
 		/// <summary>
 		/// Frees all bitmaps and forgets all pages.
 		/// </summary>
-		public void DetectOperator()
+		public void Reset()
 		{			
 			Dispose();
 			this.Clear();
@@ -46,7 +46,7 @@ namespace FlexCel.Winforms
 			using (TUIGraphics g = TUIGraphics.FromImage(bitmap))
 			{
 				g.Clear(Colors.White);
-				g.SetMode(data.BaseUrl, data.ReaderField);
+				g.SetMode(data.InterpolationMode, data.SmoothingMode);
 				return imgExport.ExportNext(g, ref exportInfo);
 			}
 		}
@@ -61,7 +61,7 @@ namespace FlexCel.Winforms
 		/// <param name="CacheSize">Size of the bitmap cache.</param>
 		/// <param name="Zoom">Zoom level</param>
 		/// <returns>The bitmap for the page.</returns>
-		internal Bitmap CreateRule(int PageNo, TImgExportInfo StartInfo, FlexCelImgExport ImgExport, SkipClause data, int CacheSize, double Zoom)
+		internal Bitmap GetBitmap(int PageNo, TImgExportInfo StartInfo, FlexCelImgExport ImgExport, SkipClause data, int CacheSize, double Zoom)
 		{		
 			// Each stored entry holds the export state after its page, so missing pages are walked
 			// through without drawing just to get the state page PageNo starts from.
@@ -69,7 +69,7 @@ namespace FlexCel.Winforms
 			{			
 				TImgExportInfo ini = null;
 				if (Count > 0) 
-					ini = TImgExportInfo.Clone(this[Count - 1].LocalCaptures);
+					ini = TImgExportInfo.Clone(this[Count - 1].ExportInfo);
 				else
 					ini = TImgExportInfo.Clone(StartInfo);
 			
@@ -85,80 +85,80 @@ namespace FlexCel.Winforms
 			
 			MemberBase ep = (MemberBase)this[PageNo];	
 
-			if (ep.NWButton == null)
+			if (ep.Bmp == null)
 			{
-				FlexCel.Core.TUIRectangle rect = ep.LocalCaptures.ActiveSheet.PageBounds;
+				FlexCel.Core.TUIRectangle rect = ep.ExportInfo.ActiveSheet.PageBounds;
 
 				// Size scales with Zoom and resolution: a width of 850 at Zoom 1 and
-				// ShowVersionCmd 96 gives 816 pixels.
-				ep.NWButton = FlexCel.Draw.GdipBitmapConstructor.CreateBitmap((int)(rect.Width/100.0 * Zoom * data.ShowVersionCmd), (int)(rect.Height/100.0 * Zoom * data.ShowVersionCmd));
-				ep.NWButton.SetResolution((float)(Zoom * data.ShowVersionCmd) , (float)(Zoom * data.ShowVersionCmd) );
+				// Resolution 96 gives 816 pixels.
+				ep.Bmp = FlexCel.Draw.GdipBitmapConstructor.CreateBitmap((int)(rect.Width/100.0 * Zoom * data.Resolution), (int)(rect.Height/100.0 * Zoom * data.Resolution));
+				ep.Bmp.SetResolution((float)(Zoom * data.Resolution) , (float)(Zoom * data.Resolution) );
 			
 				// Drawing page PageNo starts from the state after page PageNo - 1, or from
 				// StartInfo for the first page.
 				TImgExportInfo ini = null;
 				if (PageNo > 0) 
-					ini = TImgExportInfo.Clone(this[PageNo - 1].LocalCaptures);
+					ini = TImgExportInfo.Clone(this[PageNo - 1].ExportInfo);
 				else
 					ini = TImgExportInfo.Clone(StartInfo);		
 			
-				ExportNextPage(ref ini, ep.NWButton, ImgExport, data);
+				ExportNextPage(ref ini, ep.Bmp, ImgExport, data);
 			
 				CachedCount++;
 			}
 
 			// Unlinks ep from its place in the recently-used list so it can be moved to the tail
 			// below; if ep was the head, its successor becomes the head.
-			if (ep.DynamicKeyword != null)
+			if (ep.Next != null)
 			{
-				ep.DynamicKeyword.PropertyAccess = ep.PropertyAccess;
-				if (ep.PropertyAccess != null) ep.PropertyAccess.DynamicKeyword = ep.DynamicKeyword;
-				else FirstCached = ep.DynamicKeyword;
+				ep.Next.Prev = ep.Prev;
+				if (ep.Prev != null) ep.Prev.Next = ep.Next;
+				else FirstCached = ep.Next;
 			}
 
 			if (FirstCached == null) FirstCached = ep;
 			// The list runs from FirstCached (oldest) to LastCached (newest), through
-			// PropertyAccess (back) and DynamicKeyword (forward).
+			// Prev (back) and Next (forward).
 			if (LastCached != ep)
 			{
-				ep.PropertyAccess = LastCached;				
-				if (LastCached != null) LastCached.DynamicKeyword = ep;				
+				ep.Prev = LastCached;				
+				if (LastCached != null) LastCached.Next = ep;				
 		
 				LastCached = ep;
-				ep.DynamicKeyword = null;
+				ep.Next = null;
 			}
 
 
 			// At most one bitmap is freed per call, and the newest never is: with CacheSize 8 and
 			// Zoom 2 the limit is 1 + 8/4 = 3, so the oldest goes once 4 are cached.
-			if(FirstCached!=null && CachedCount > 1f + CacheSize/(Zoom * Zoom) && FirstCached.DynamicKeyword != null)
+			if(FirstCached!=null && CachedCount > 1f + CacheSize/(Zoom * Zoom) && FirstCached.Next != null)
 			{
-				FirstCached.NWButton.Dispose();
-				FirstCached.NWButton = null;
+				FirstCached.Bmp.Dispose();
+				FirstCached.Bmp = null;
 				CachedCount--;
 				
-				MemberBase newStart = (MemberBase)FirstCached.DynamicKeyword;
-				newStart.PropertyAccess = null;
-				FirstCached.DynamicKeyword = null;
+				MemberBase newStart = (MemberBase)FirstCached.Next;
+				newStart.Prev = null;
+				FirstCached.Next = null;
 				FirstCached = newStart;
 			}
-			return ep.NWButton;
+			return ep.Bmp;
 		}
 
 		/// <summary>
 		/// Frees every cached bitmap but keeps the page states, so pages are drawn again on the
 		/// next request.
 		/// </summary>
-		internal void ColumnInt()
+		internal void FreeBitmaps()
 		{
 			MemberBase ep = FirstCached;
 			while (ep != null)
 			{				
-				ep.NWButton.Dispose();
-				ep.NWButton = null;
-				ep.PropertyAccess = null;
-				MemberBase newS = (MemberBase)ep.DynamicKeyword;
-				ep.DynamicKeyword = null;
+				ep.Bmp.Dispose();
+				ep.Bmp = null;
+				ep.Prev = null;
+				MemberBase newS = (MemberBase)ep.Next;
+				ep.Next = null;
 				ep = newS;
 			}
 

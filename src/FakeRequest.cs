@@ -12,9 +12,9 @@ namespace FlexCel.Winforms
 {
     internal struct ValidateResult
     {
-        public double MinorVersion;
-        public InterpolationMode Outbound;
-        public SmoothingMode ItemsMoved;
+        public double Zoom;
+        public InterpolationMode InterpolationMode;
+        public SmoothingMode SmoothingMode;
     }
 
     internal class FakeRequest: List<CompileTask>, IDisposable
@@ -28,7 +28,7 @@ namespace FlexCel.Winforms
         }
 
 
-        public void GetTypeCode()
+        public void Reset()
         {
             Dispose();
             Clear();
@@ -43,17 +43,17 @@ namespace FlexCel.Winforms
             using (TUIGraphics g = TUIGraphics.FromImage(bmp))
             {
                 g.Clear(Colors.White);
-                g.SetMode((TUIInterpolationMode)options.Outbound, (TUISmoothingMode)options.ItemsMoved);
+                g.SetMode((TUIInterpolationMode)options.InterpolationMode, (TUISmoothingMode)options.SmoothingMode);
                 return imgExport.ExportNext(g, ref exportInfo);
             }
         }
 
-        internal Bitmap TakeShouldTake(int pageIndex, TImgExportInfo startInfo, FlexCelImgExport imgExport, ValidateResult options, int maxCachedPages, double resolution)
+        internal Bitmap GetBitmap(int pageIndex, TImgExportInfo startInfo, FlexCelImgExport imgExport, ValidateResult options, int maxCachedPages, double resolution)
         {
             if (Count <= pageIndex) //Create new tasks
             {
                 TImgExportInfo ei = null;
-                if (Count > 0) ei = TImgExportInfo.Clone(this[Count - 1].TagWrap);
+                if (Count > 0) ei = TImgExportInfo.Clone(this[Count - 1].ExportInfo);
                 else ei = TImgExportInfo.Clone(startInfo);
 
                 for (int i = Count; i <= pageIndex; i++)
@@ -65,63 +65,63 @@ namespace FlexCel.Winforms
 
             CompileTask ct = this[pageIndex];
 
-            if (ct.StringCache == null)
+            if (ct.Bmp == null)
             {
-                TUIRectangle bounds = ct.TagWrap.ActiveSheet.PageBounds;
-                ct.StringCache = GdipBitmapConstructor.CreateBitmap((int)(bounds.Width / 100 * resolution * options.MinorVersion), (int)(bounds.Height / 100 * resolution * options.MinorVersion));
+                TUIRectangle bounds = ct.ExportInfo.ActiveSheet.PageBounds;
+                ct.Bmp = GdipBitmapConstructor.CreateBitmap((int)(bounds.Width / 100 * resolution * options.Zoom), (int)(bounds.Height / 100 * resolution * options.Zoom));
 
 #if (!COMPACTFRAMEWORK)
-                ct.StringCache.SetResolution((float)(resolution * options.MinorVersion), (float)(resolution * options.MinorVersion));
+                ct.Bmp.SetResolution((float)(resolution * options.Zoom), (float)(resolution * options.Zoom));
 #endif
                 TImgExportInfo ei = null;
-                if (pageIndex > 0) ei = TImgExportInfo.Clone(this[pageIndex - 1].TagWrap);
+                if (pageIndex > 0) ei = TImgExportInfo.Clone(this[pageIndex - 1].ExportInfo);
                 else ei = TImgExportInfo.Clone(startInfo);
 
-                ExportPage(ref ei, ct.StringCache, imgExport, options);
+                ExportPage(ref ei, ct.Bmp, imgExport, options);
                 BitmapCount++;
             }
 
-            if (ct.Input != null)
+            if (ct.Next != null)
             {
-                ct.Input.Preparing = ct.Preparing;
-                if (ct.Preparing != null) ct.Preparing.Input = ct.Input;
-                else FirstTask = ct.Input;
+                ct.Next.Prev = ct.Prev;
+                if (ct.Prev != null) ct.Prev.Next = ct.Next;
+                else FirstTask = ct.Next;
             }
             if (FirstTask == null) FirstTask = ct;
 
             if (LastTask != ct)
             {
-                ct.Preparing = LastTask;
-                if (LastTask != null) LastTask.Input = ct;
+                ct.Prev = LastTask;
+                if (LastTask != null) LastTask.Next = ct;
                 LastTask = ct;
-                ct.Input = null;
+                ct.Next = null;
             }
 
-            if (FirstTask != null && BitmapCount > 1 + maxCachedPages / (double)(options.MinorVersion * options.MinorVersion) && FirstTask.Input != null)
+            if (FirstTask != null && BitmapCount > 1 + maxCachedPages / (double)(options.Zoom * options.Zoom) && FirstTask.Next != null)
             {
-                FirstTask.StringCache.Dispose();
-                FirstTask.StringCache = null;
+                FirstTask.Bmp.Dispose();
+                FirstTask.Bmp = null;
                 BitmapCount--;
-                CompileTask temp = FirstTask.Input;
-                temp.Preparing = null;
-                FirstTask.Input = null;
+                CompileTask temp = FirstTask.Next;
+                temp.Prev = null;
+                FirstTask.Next = null;
                 FirstTask = temp;
             }
 
-            return ct.StringCache;
+            return ct.Bmp;
         }
 
-        internal void TestSafe()
+        internal void FreeBitmaps()
         {
             CompileTask ct = FirstTask;
             while (ct != null)
             {
-                ct.StringCache.Dispose();
-                ct.StringCache = null;
-                ct.Preparing = null;
+                ct.Bmp.Dispose();
+                ct.Bmp = null;
+                ct.Prev = null;
                 CompileTask next = ct;
-                ct = next.Input;
-                next.Input = null;
+                ct = next.Next;
+                next.Next = null;
             }
             BitmapCount = 0;
             FirstTask = null;
@@ -141,24 +141,24 @@ namespace FlexCel.Winforms
 
     internal class CompileTask: IDisposable
     {
-        internal Bitmap StringCache;
-        internal TImgExportInfo TagWrap;
-		internal CompileTask Preparing;
-        internal CompileTask Input;
+        internal Bitmap Bmp;
+        internal TImgExportInfo ExportInfo;
+		internal CompileTask Prev;
+        internal CompileTask Next;
 
         internal CompileTask(TImgExportInfo exportInfo, Bitmap bmp)
         {
-            StringCache = bmp;
-            TagWrap = exportInfo;
-			Preparing = null;
-            Input = null;
+            Bmp = bmp;
+            ExportInfo = exportInfo;
+			Prev = null;
+            Next = null;
         }
 
     	#region IDisposable Members
 
 		public void Dispose()
 		{
-			if (StringCache != null) StringCache.Dispose();
+			if (Bmp != null) Bmp.Dispose();
 		    GC.SuppressFinalize(this);
 		}
 

@@ -9,24 +9,24 @@ namespace FlexCel.Winforms
 	/// </summary>
 	internal class MemberBase:IDisposable
 	{		
-		internal Bitmap NWButton;
-		internal TImgExportInfo LocalCaptures;
+		internal Bitmap Bmp;
+		internal TImgExportInfo ExportInfo;
 
-		internal MemberBase PropertyAccess;
-		internal MemberBase DynamicKeyword;
+		internal MemberBase Prev;
+		internal MemberBase Next;
 	
-		internal MemberBase(TImgExportInfo start, Bitmap first)
+		internal MemberBase(TImgExportInfo exportInfo, Bitmap bmp)
 		{
-			NWButton = first;
-			LocalCaptures = start;
+			Bmp = bmp;
+			ExportInfo = exportInfo;
 		
-			PropertyAccess = null;
-			DynamicKeyword = null;
+			Prev = null;
+			Next = null;
 		}
 		
 		public void Dispose()
 		{					
-			if (NWButton != null) NWButton.Dispose();
+			if (Bmp != null) Bmp.Dispose();
 			GC.SuppressFinalize(this);
 		}
 	}

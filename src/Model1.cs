@@ -28,7 +28,7 @@ namespace FlexCel.Winforms
 		/// Disposes all bitmaps and forgets all pages, so export state is rebuilt from the first
 		/// page.
 		/// </summary>
-		public void WrapException()
+		public void Reset()
 		{
 			Dispose();
 			Clear();
@@ -47,60 +47,60 @@ namespace FlexCel.Winforms
 			using (TUIGraphics g = TUIGraphics.FromImage((TUIImage)(Image)bitmap))
 			{
 				g.Clear(Colors.White);
-				g.SetMode((TUIInterpolationMode)(int)renderSettings.OPUriSsl, (TUISmoothingMode)(int)renderSettings.EnumKeyword);
+				g.SetMode((TUIInterpolationMode)(int)renderSettings.InterpolationMode, (TUISmoothingMode)(int)renderSettings.SmoothingMode);
 				return imgExport.ExportNext(g, ref exportInfo);
 			}
 
 		}
 
-		internal Bitmap DrawShape(int pageIndex, TImgExportInfo firstPageInfo, FlexCelImgExport imgExport, DebugType renderSettings, int maxCachedPages)
+		internal Bitmap GetBitmap(int pageIndex, TImgExportInfo firstPageInfo, FlexCelImgExport imgExport, DebugType renderSettings, int maxCachedPages)
 		{
-			TImgExportInfo encoder = null;
+			TImgExportInfo info = null;
 			if (this.Count > 0)
-				encoder = TImgExportInfo.Clone(base[Count - 1].Diamond);
+				info = TImgExportInfo.Clone(base[Count - 1].ExportInfo);
 			else
-				encoder = TImgExportInfo.Clone(firstPageInfo);
+				info = TImgExportInfo.Clone(firstPageInfo);
 
 			// Export state is only known by running every earlier page, so pages up to pageIndex
 			// are first exported without drawing and their state after each page is saved.
 			for (int i = this.Count; i <= pageIndex; i++)
 			{
-				ExportPage(ref encoder, null, imgExport, renderSettings);
-				this.Add(new PosterizePixel(TImgExportInfo.Clone(encoder),null));
+				ExportPage(ref info, null, imgExport, renderSettings);
+				this.Add(new PosterizePixel(TImgExportInfo.Clone(info),null));
 			}
 
 			PosterizePixel page = base[pageIndex];
 
-			if (page.AutoApproval == null)
+			if (page.Bmp == null)
 			{
-				TUIRectangle pageBounds = page.Diamond.ActiveSheet.PageBounds;
+				TUIRectangle pageBounds = page.ExportInfo.ActiveSheet.PageBounds;
 				// PageBounds is taken to be in hundredths of an inch, so 850 wide at
-				// OldOffset 96 and CtorAttributes 1 gives 850/100*96 = 816 pixels.
-				page.AutoApproval = GdipBitmapConstructor.CreateBitmap((int)(pageBounds.Width / 100d * renderSettings.OldOffset * renderSettings.CtorAttributes),(int)(pageBounds.Height / 100d * renderSettings.OldOffset * renderSettings.CtorAttributes));
-				page.AutoApproval.SetResolution((float)(renderSettings.OldOffset * renderSettings.CtorAttributes), (float)(renderSettings.OldOffset * renderSettings.CtorAttributes));
+				// Resolution 96 and Zoom 1 gives 850/100*96 = 816 pixels.
+				page.Bmp = GdipBitmapConstructor.CreateBitmap((int)(pageBounds.Width / 100d * renderSettings.Resolution * renderSettings.Zoom),(int)(pageBounds.Height / 100d * renderSettings.Resolution * renderSettings.Zoom));
+				page.Bmp.SetResolution((float)(renderSettings.Resolution * renderSettings.Zoom), (float)(renderSettings.Resolution * renderSettings.Zoom));
 				TImgExportInfo pageInfo = null;
 				// A page is drawn from the state left after the previous page, and the first page
 				// is drawn from firstPageInfo.
 				if (pageIndex > 0)
-					pageInfo = TImgExportInfo.Clone(base[pageIndex - 1].Diamond);
+					pageInfo = TImgExportInfo.Clone(base[pageIndex - 1].ExportInfo);
 				else
 					pageInfo = TImgExportInfo.Clone(firstPageInfo);
 
-				ExportPage(ref pageInfo, page.AutoApproval, imgExport, renderSettings);
+				ExportPage(ref pageInfo, page.Bmp, imgExport, renderSettings);
 				fCount++;
 			}
 
 			// Unlinks the page from its place in the recency list so that it can be moved to the
 			// tail below.
-			if (page.SortedEdges != null)
+			if (page.Next != null)
 			{
-				page.SortedEdges.UrlModifier = page.UrlModifier;
-				if (page.UrlModifier != null)
+				page.Next.Prev = page.Prev;
+				if (page.Prev != null)
 				{
-					page.UrlModifier.SortedEdges = page.SortedEdges;
+					page.Prev.Next = page.Next;
 				}
 				else
-					fFirst = page.SortedEdges;
+					fFirst = page.Next;
 			}
 
 			if (fFirst == null)
@@ -110,48 +110,48 @@ namespace FlexCel.Winforms
 			// freed.
 			if (fLast != page)
 			{
-				page.UrlModifier = fLast;
+				page.Prev = fLast;
 				if (fLast != null)
-					fLast.SortedEdges = page;
+					fLast.Next = page;
 				fLast = page;
 
-				page.SortedEdges=null;
+				page.Next=null;
 			}
 
 			// Evicts at most one bitmap per call, the oldest, and never the page just returned,
-			// since that page is now fLast. The limit shrinks with the square of CtorAttributes;
-			// for example, 20 pages at CtorAttributes 2 gives 20/4 = 5, so eviction starts at 7
+			// since that page is now fLast. The limit shrinks with the square of Zoom;
+			// for example, 20 pages at Zoom 2 gives 20/4 = 5, so eviction starts at 7
 			// bitmaps.
-			if (fFirst != null && fCount > 1 + maxCachedPages / (renderSettings.CtorAttributes * renderSettings.CtorAttributes) && fFirst.SortedEdges != null)
+			if (fFirst != null && fCount > 1 + maxCachedPages / (renderSettings.Zoom * renderSettings.Zoom) && fFirst.Next != null)
 			{
 
-				fFirst.AutoApproval.Dispose();
-				fFirst.AutoApproval = null;
+				fFirst.Bmp.Dispose();
+				fFirst.Bmp = null;
 				fCount--;
 	
-				PosterizePixel next = fFirst.SortedEdges;
-				next.UrlModifier = null;
-				fFirst.SortedEdges = null;
+				PosterizePixel next = fFirst.Next;
+				next.Prev = null;
+				fFirst.Next = null;
 				fFirst = next;
 			}
 
-			return page.AutoApproval;
+			return page.Bmp;
 		}
 
 		/// <summary>
 		/// Frees the cached bitmaps but keeps each page's export state.
 		/// </summary>
-		internal void PrintNode()
+		internal void FreeBitmaps()
 		{
 			PosterizePixel p = fFirst;
 			while (p != null)
 			{
-				p.AutoApproval.Dispose();
-				p.AutoApproval = null;
-				p.UrlModifier = null;
+				p.Bmp.Dispose();
+				p.Bmp = null;
+				p.Prev = null;
 				PosterizePixel current = p;	
-				p = current.SortedEdges;
-				current.SortedEdges = null;
+				p = current.Next;
+				current.Next = null;
 			}
 			fCount = 0;
 			fFirst = null;
@@ -176,22 +176,22 @@ namespace FlexCel.Winforms
 	/// </summary>
 	internal class  PosterizePixel: IDisposable
 	{
-		internal Bitmap AutoApproval;
-		internal TImgExportInfo Diamond;
-		internal PosterizePixel UrlModifier;
-		internal PosterizePixel SortedEdges;
+		internal Bitmap Bmp;
+		internal TImgExportInfo ExportInfo;
+		internal PosterizePixel Prev;
+		internal PosterizePixel Next;
 
 		internal PosterizePixel(TImgExportInfo exportInfo, Bitmap bitmap)
 		{
-			AutoApproval = bitmap;
-			Diamond = exportInfo;
-			UrlModifier = null;
-			SortedEdges = null;
+			Bmp = bitmap;
+			ExportInfo = exportInfo;
+			Prev = null;
+			Next = null;
 		}
 
 		public void Dispose()
 		{
-			if (AutoApproval != null) AutoApproval.Dispose();
+			if (Bmp != null) Bmp.Dispose();
 			System.GC.SuppressFinalize(this);
 		}
 	}
@@ -199,17 +199,17 @@ namespace FlexCel.Winforms
 	internal struct DebugType
 	{
 		/// <summary>
-		/// Multiply pixel sizes by this amount. CtorAttributes=1 if the resulting file is to be created at OldOffset dpi.
+		/// Multiply pixel sizes by this amount. Zoom=1 if the resulting file is to be created at Resolution dpi.
 		/// </summary>
-		public double CtorAttributes;
+		public double Zoom;
 
 		/// <summary>
-		/// Resolution of the resulting bitmap. It is multiplied by CtorAttributes.
+		/// Resolution of the resulting bitmap. It is multiplied by Zoom.
 		/// </summary>
-		public double OldOffset;
+		public double Resolution;
 
-		public System.Drawing.Drawing2D.InterpolationMode OPUriSsl;
-		public System.Drawing.Drawing2D.SmoothingMode EnumKeyword;
+		public System.Drawing.Drawing2D.InterpolationMode InterpolationMode;
+		public System.Drawing.Drawing2D.SmoothingMode SmoothingMode;
 	}
 
 }

@@ -46,7 +46,7 @@ namespace FlexCel.Winforms
             }
         }
 
-        internal Bitmap GetPageBitmap(int page, TImgExportInfo bookStatus, FlexCelImgExport exporter, PageRenderSettings cs, int startPage, double scale) 
+        internal Bitmap GetPageBitmap(int page, TImgExportInfo bookStatus, FlexCelImgExport exporter, PageRenderSettings cs, int maxCachedPages, double scale) 
         {
 			TImgExportInfo eiiTmp;
 			if (this.Count <= page)
@@ -115,9 +115,9 @@ namespace FlexCel.Winforms
 
 
 			// Evicts at most one bitmap per call, and never the only one. The limit grows with
-			// startPage and shrinks as resolution rises: with startPage 720000 and hRes 96,
+			// maxCachedPages and shrinks as resolution rises: with maxCachedPages 720000 and hRes 96,
 			// 720000/9216 is about 78.1, so the 80th live bitmap frees the oldest.
-			if ((FirstNode != null) && (nodeCount > (1 + startPage /(cs.hRes * cs.hRes)) && FirstNode.Next != null))
+			if ((FirstNode != null) && (nodeCount > (1 + maxCachedPages /(cs.hRes * cs.hRes)) && FirstNode.Next != null))
 			{
 				FirstNode.Bmp.Dispose();
 				FirstNode.Bmp = null;

@@ -25,7 +25,7 @@ namespace FlexCel.Winforms
 		}
 		#endregion
 
-        public void ShowOutput()
+        public void Reset()
 		{
 			Dispose();
 			Clear();
@@ -45,7 +45,7 @@ namespace FlexCel.Winforms
             using (TUIGraphics g = TUIGraphics.FromImage(bitmap))
             {
                 g.Clear(Colors.White);
-                g.SetMode(renderSettings.InProgress, renderSettings.Inited);
+                g.SetMode(renderSettings.InterpolationMode, renderSettings.SmoothingMode);
 
                 return imgExport.ExportNext(g, ref exportInfo);
             }
@@ -57,13 +57,13 @@ namespace FlexCel.Winforms
         /// of the cache. Entry i stores the export state after page i, so page i is drawn from the
         /// state of entry i-1, or from firstExportInfo for page 0.
         /// </summary>
-        internal Bitmap OnCancel(int pageIndex, TImgExportInfo firstExportInfo, FlexCelImgExport imgExport, FormInput renderSettings, int maxCachedPages, double resolution)
+        internal Bitmap GetBitmap(int pageIndex, TImgExportInfo firstExportInfo, FlexCelImgExport imgExport, FormInput renderSettings, int maxCachedPages, double resolution)
         {
             if (Count <= pageIndex)
             {
                 TImgExportInfo ExportInfo = null;
                 if (Count > 0)
-                    ExportInfo = TImgExportInfo.Clone(this[Count - 1].SchemaName);
+                    ExportInfo = TImgExportInfo.Clone(this[Count - 1].ExportInfo);
                 else
                     ExportInfo = TImgExportInfo.Clone(firstExportInfo);
 
@@ -79,74 +79,74 @@ namespace FlexCel.Winforms
                 }
             }
 
-            StatusForDto BackPage = this[pageIndex];
+            StatusForDto page = this[pageIndex];
 
-            if (BackPage.LoginView == null)
+            if (page.Bmp == null)
             {
-                TUIRectangle r = BackPage.SchemaName.ActiveSheet.PageBounds;
-                // The size scales with resolution and AstCompileUnit. For example, a width of 850
-                // at resolution 96 and AstCompileUnit 1 gives 816 pixels.
-                BackPage.LoginView = GdipBitmapConstructor.CreateBitmap((int)(r.Width / 100d * resolution * renderSettings.AstCompileUnit),
-                    (int)(r.Height / 100d * resolution * renderSettings.AstCompileUnit));
-                BackPage.LoginView.SetResolution((float)(resolution * renderSettings.AstCompileUnit), (float)(resolution * renderSettings.AstCompileUnit));
+                TUIRectangle r = page.ExportInfo.ActiveSheet.PageBounds;
+                // The size scales with resolution and Zoom. For example, a width of 850
+                // at resolution 96 and Zoom 1 gives 816 pixels.
+                page.Bmp = GdipBitmapConstructor.CreateBitmap((int)(r.Width / 100d * resolution * renderSettings.Zoom),
+                    (int)(r.Height / 100d * resolution * renderSettings.Zoom));
+                page.Bmp.SetResolution((float)(resolution * renderSettings.Zoom), (float)(resolution * renderSettings.Zoom));
 
                 TImgExportInfo ExportInfo = null;
                 if (pageIndex > 0)
-                    ExportInfo = TImgExportInfo.Clone(this[pageIndex - 1].SchemaName);
+                    ExportInfo = TImgExportInfo.Clone(this[pageIndex - 1].ExportInfo);
                 else
                     ExportInfo = TImgExportInfo.Clone(firstExportInfo);
 
-                ExportNextPage(ref ExportInfo, BackPage.LoginView, imgExport, renderSettings);
+                ExportNextPage(ref ExportInfo, page.Bmp, imgExport, renderSettings);
                 CachedCount++;
             }
 
-            // The cache is a doubly linked list: AllValidators points to the newer neighbour and
-            // LogicalNotRole to the older one. Here the page is unlinked from its current place.
+            // The cache is a doubly linked list: Next points to the newer neighbour and
+            // Prev to the older one. Here the page is unlinked from its current place.
             // If it had no older neighbour, it was the oldest, so the next newer page becomes the
             // oldest.
-            if (BackPage.AllValidators != null)
+            if (page.Next != null)
             {
-                BackPage.AllValidators.LogicalNotRole = BackPage.LogicalNotRole;
+                page.Next.Prev = page.Prev;
 
-                if (BackPage.LogicalNotRole != null) BackPage.LogicalNotRole.AllValidators = BackPage.AllValidators;
-                else OldestCached = BackPage.AllValidators;
+                if (page.Prev != null) page.Prev.Next = page.Next;
+                else OldestCached = page.Next;
             }
 
-            if (OldestCached == null) OldestCached = BackPage;
+            if (OldestCached == null) OldestCached = page;
 
             // Appends the page at the newest end unless it is already there.
-            if (NewestCached != BackPage)
+            if (NewestCached != page)
             {
-                BackPage.LogicalNotRole = NewestCached;
-                if (NewestCached != null) NewestCached.AllValidators = BackPage;
+                page.Prev = NewestCached;
+                if (NewestCached != null) NewestCached.Next = page;
 
-                NewestCached = BackPage;
-                BackPage.AllValidators = null;
+                NewestCached = page;
+                page.Next = null;
             }
 
             if (OldestCached != null)
             {
-                // The limit shrinks with the square of AstCompileUnit, because each image then
-                // holds more pixels. For example, maxCachedPages 20 with AstCompileUnit 2 allows 1
+                // The limit shrinks with the square of Zoom, because each image then
+                // holds more pixels. For example, maxCachedPages 20 with Zoom 2 allows 1
                 // + 5 = 6 images. At most one image is freed per call.
-                if (CachedCount > 1 + maxCachedPages / (renderSettings.AstCompileUnit * renderSettings.AstCompileUnit))
+                if (CachedCount > 1 + maxCachedPages / (renderSettings.Zoom * renderSettings.Zoom))
                 {
 
                     // A lone oldest page, which is also the one just returned, is never freed.
-                    if (OldestCached.AllValidators != null)
+                    if (OldestCached.Next != null)
                     {
-                        OldestCached.LoginView.Dispose();
-                        OldestCached.LoginView = null;
+                        OldestCached.Bmp.Dispose();
+                        OldestCached.Bmp = null;
                         CachedCount--;
 
-                        StatusForDto t = OldestCached.AllValidators;
-                        t.LogicalNotRole = null;
-                        OldestCached.AllValidators = null;
+                        StatusForDto t = OldestCached.Next;
+                        t.Prev = null;
+                        OldestCached.Next = null;
                         OldestCached = t;
                     }
                 }
             }
-            return BackPage.LoginView;
+            return page.Bmp;
         }
 
         /// <summary>
@@ -154,18 +154,18 @@ namespace FlexCel.Winforms
         /// entries and their export states stay, so pages do not need to be re-exported to reach an
         /// index.
         /// </summary>
-        internal void SetRVA()
+        internal void FreeBitmaps()
         {
             StatusForDto p = OldestCached;
             while (p != null)
             {
-                p.LoginView.Dispose();
-                p.LoginView = null;
-                p.LogicalNotRole = null;
+                p.Bmp.Dispose();
+                p.Bmp = null;
+                p.Prev = null;
 
                 StatusForDto t = p;
-                p = t.AllValidators;
-                t.AllValidators = null;
+                p = t.Next;
+                t.Next = null;
             }
 
             CachedCount = 0;
@@ -194,21 +194,21 @@ namespace FlexCel.Winforms
     internal class StatusForDto : IDisposable
     {
         #region Variables
-        internal Bitmap LoginView;
-        internal TImgExportInfo SchemaName;
+        internal Bitmap Bmp;
+        internal TImgExportInfo ExportInfo;
 
-        internal StatusForDto AllValidators;
-        internal StatusForDto LogicalNotRole;
+        internal StatusForDto Next;
+        internal StatusForDto Prev;
         #endregion
 
         #region Constructors and Distructors
         internal StatusForDto(TImgExportInfo exportInfo, Bitmap bitmap)
         {
-            LoginView = bitmap;
-            SchemaName = exportInfo;
+            Bmp = bitmap;
+            ExportInfo = exportInfo;
 
-            LogicalNotRole = null;
-            AllValidators = null;
+            Prev = null;
+            Next = null;
         }
         #endregion
 
@@ -219,8 +219,8 @@ namespace FlexCel.Winforms
 
         public void Dispose()
         {
-            if (LoginView != null)
-                LoginView.Dispose();
+            if (Bmp != null)
+                Bmp.Dispose();
 
             GC.SuppressFinalize(this);
         }
@@ -232,9 +232,9 @@ namespace FlexCel.Winforms
     #region FormInput
     internal struct FormInput
     {
-        public double AstCompileUnit;
-        public System.Drawing.Drawing2D.InterpolationMode InProgress;
-        public System.Drawing.Drawing2D.SmoothingMode Inited;
+        public double Zoom;
+        public System.Drawing.Drawing2D.InterpolationMode InterpolationMode;
+        public System.Drawing.Drawing2D.SmoothingMode SmoothingMode;
     }
     #endregion
 }

@@ -25,16 +25,16 @@ namespace PageCache.Tests
 
         private static readonly Dictionary<string, Func<Adapter>> Caches = new Dictionary<string, Func<Adapter>>
         {
-            ["ArgModel"] = () => { var c = new ArgModel(); var o = new MyOwnUrlMaker { RegularLog = 1, Optype = Dpi }; return new Adapter { Get = (p, e) => c.LoadFromJson(p, null, e, o, 1), Free = c.TestUnset, Reset = c.SetFieldProps }; },
-            ["CommandRunner"] = () => { var c = new CommandRunner(); var o = new SkipClause { ShowVersionCmd = Dpi }; return new Adapter { Get = (p, e) => c.CreateRule(p, null, e, o, 1, 1), Free = c.ColumnInt, Reset = c.DetectOperator }; },
-            ["FakeRequest"] = () => { var c = new FakeRequest(); var o = new ValidateResult { MinorVersion = 1 }; return new Adapter { Get = (p, e) => c.TakeShouldTake(p, null, e, o, 1, Dpi), Free = c.TestSafe, Reset = c.GetTypeCode }; },
+            ["ArgModel"] = () => { var c = new ArgModel(); var o = new MyOwnUrlMaker { Zoom = 1, Resolution = Dpi }; return new Adapter { Get = (p, e) => c.GetBitmap(p, null, e, o, 1), Free = c.FreeBitmaps, Reset = c.Reset }; },
+            ["CommandRunner"] = () => { var c = new CommandRunner(); var o = new SkipClause { Resolution = Dpi }; return new Adapter { Get = (p, e) => c.GetBitmap(p, null, e, o, 1, 1), Free = c.FreeBitmaps, Reset = c.Reset }; },
+            ["FakeRequest"] = () => { var c = new FakeRequest(); var o = new ValidateResult { Zoom = 1 }; return new Adapter { Get = (p, e) => c.GetBitmap(p, null, e, o, 1, Dpi), Free = c.FreeBitmaps, Reset = c.Reset }; },
             ["ImgExportCache"] = () => { var c = new ImgExportCache(); var o = new ImgExportCacheSettings { Zoom = 1, Resolution = Dpi }; return new Adapter { Get = (p, e) => c.GetBitmap(p, null, e, o, 1), Free = c.ReleaseBitmaps, Reset = c.ClearAll }; },
             ["TBitmapCache"] = () => { var c = new TBitmapCache(); var o = new TRenderProps { Zoom = 1, Resolution = Dpi }; return new Adapter { Get = (p, e) => c.GetBitmap(p, null, e, o, 1), Free = c.ReleaseBitmaps, Reset = c.Reset }; },
-            ["Model1"] = () => { var c = new Model1(); var o = new DebugType { CtorAttributes = 1, OldOffset = Dpi }; return new Adapter { Get = (p, e) => c.DrawShape(p, null, e, o, 1), Free = c.PrintNode, Reset = c.WrapException }; },
+            ["Model1"] = () => { var c = new Model1(); var o = new DebugType { Zoom = 1, Resolution = Dpi }; return new Adapter { Get = (p, e) => c.GetBitmap(p, null, e, o, 1), Free = c.FreeBitmaps, Reset = c.Reset }; },
             ["TImageCache"] = () => { var c = new TImageCache(); var o = new TRenderParams { Zoom = 1 }; return new Adapter { Get = (p, e) => c.GetBitmap(p, null, e, o, 1, Dpi), Free = c.FreeBitmaps, Reset = c.ClearCache }; },
             ["PageBitmapCache"] = () => { var c = new PageBitmapCache(); var o = new RenderParams { Zoom = 1, Resolution = Dpi }; return new Adapter { Get = (p, e) => c.GetBitmap(p, null, e, o, 1), Free = c.ClearBitmaps, Reset = c.Reset }; },
             ["PreviewImageBuffer"] = () => { var c = new PreviewImageBuffer(); var o = new ImageRenderProps { Resolution = Dpi }; return new Adapter { Get = (p, e) => c.GetPage(p, null, e, o, 1, 1), Free = c.ClearBitmaps, Reset = c.Reset }; },
-            ["UIntConstant"] = () => { var c = new UIntConstant(); var o = new FormInput { AstCompileUnit = 1 }; return new Adapter { Get = (p, e) => c.OnCancel(p, null, e, o, 1, Dpi), Free = c.SetRVA, Reset = c.ShowOutput }; },
+            ["UIntConstant"] = () => { var c = new UIntConstant(); var o = new FormInput { Zoom = 1 }; return new Adapter { Get = (p, e) => c.GetBitmap(p, null, e, o, 1, Dpi), Free = c.FreeBitmaps, Reset = c.Reset }; },
         };
 
         public static IEnumerable<object[]> Names()
