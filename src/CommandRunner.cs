@@ -83,7 +83,7 @@ namespace FlexCel.Winforms
 
 			}
 			
-			MemberBase ep = (MemberBase)this[PageNo];	
+			MemberBase ep = this[PageNo];	
 
 			if (ep.Bmp == null)
 			{
@@ -137,7 +137,7 @@ namespace FlexCel.Winforms
 				FirstCached.Bmp = null;
 				CachedCount--;
 				
-				MemberBase newStart = (MemberBase)FirstCached.Next;
+				MemberBase newStart = FirstCached.Next;
 				newStart.Prev = null;
 				FirstCached.Next = null;
 				FirstCached = newStart;
@@ -157,7 +157,7 @@ namespace FlexCel.Winforms
 				ep.Bmp.Dispose();
 				ep.Bmp = null;
 				ep.Prev = null;
-				MemberBase newS = (MemberBase)ep.Next;
+				MemberBase newS = ep.Next;
 				ep.Next = null;
 				ep = newS;
 			}

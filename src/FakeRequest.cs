@@ -97,7 +97,7 @@ namespace FlexCel.Winforms
                 ct.Next = null;
             }
 
-            if (FirstTask != null && BitmapCount > 1 + maxCachedPages / (double)(options.Zoom * options.Zoom) && FirstTask.Next != null)
+            if (FirstTask != null && BitmapCount > 1 + maxCachedPages / (options.Zoom * options.Zoom) && FirstTask.Next != null)
             {
                 FirstTask.Bmp.Dispose();
                 FirstTask.Bmp = null;

@@ -44,10 +44,10 @@ namespace FlexCel.Winforms
 		{
 			if (bitmap == null)
 				return imgExport.ExportNext((TUIGraphics)null, ref exportInfo);
-			using (TUIGraphics g = TUIGraphics.FromImage((TUIImage)(Image)bitmap))
+			using (TUIGraphics g = TUIGraphics.FromImage(bitmap))
 			{
 				g.Clear(Colors.White);
-				g.SetMode((TUIInterpolationMode)(int)renderSettings.InterpolationMode, (TUISmoothingMode)(int)renderSettings.SmoothingMode);
+				g.SetMode((TUIInterpolationMode)renderSettings.InterpolationMode, (TUISmoothingMode)renderSettings.SmoothingMode);
 				return imgExport.ExportNext(g, ref exportInfo);
 			}
 

@@ -42,7 +42,7 @@ namespace FlexCel.Winforms
 		internal Bitmap GetPageBitmap(int PageIndex, TImgExportInfo FirstImgInfo, FlexCelImgExport ImgExport, TPageRenderSettings Settings, int MaxBitmaps)
 		{
 			TImgExportInfo ImageInfo = null;
-			if (Count > 0) ImageInfo = Count > 0 ? TImgExportInfo.Clone(this[Count - 1].ImgInfo) : null;
+			if (Count > 0) ImageInfo = TImgExportInfo.Clone(this[Count - 1].ImgInfo);
 			else ImageInfo = TImgExportInfo.Clone(FirstImgInfo);
 
 			// Pages must be exported in order, since each page starts from the state the previous
